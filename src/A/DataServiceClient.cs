@@ -13,6 +13,7 @@ using LanlaZa.ErrorHandling;
 using LanlaZa.BlueWhale.Dto;
 using LanlaZa.BlueWhale.Dto.Manifest;
 using LanlaZa.BlueWhale.DataService.Shared;
+using LanlaZa.BlueWhale.DataService.Client;
 using LanlaZa.BlueWhale.Dto.Heartbeat;
 
 namespace A
@@ -108,7 +109,7 @@ namespace A
 			{
 				try
 				{
-					return _proxy.GetDataSchema_(schemaName);
+					return _proxy.GetDataSchema(schemaName);
 				}
 				catch (Exception)
 				{
@@ -116,7 +117,7 @@ namespace A
 					// reaches the caller.
 					if (Restart())
 					{
-						return _proxy.GetDataSchema_(schemaName);
+						return _proxy.GetDataSchema(schemaName);
 					}
 				}
 			}
@@ -321,7 +322,7 @@ namespace A
 				var desiredSpace = filesToBeUploaded.Sum(file => file.FileStream.Length);
 				if (availableSpace < desiredSpace)
 				{
-					throw new DataServiceException(availableSpace, desiredSpace);
+					throw new NoEnoughDiskSpaceException(availableSpace, desiredSpace);
 				}
 			}
 

@@ -13,7 +13,7 @@ namespace LanlaZa.BlueWhale.DataService.Client
     /// WCF proxy over a named pipe to the local data service; each method forwards to the channel,
     /// so service faults surface here as communication exceptions.
     /// </summary>
-    class DataServiceClient : ClientBase<IService>
+    class DataServiceProxy : ClientBase<IService>
     {
         #region Constructors and Destructors
 
@@ -22,7 +22,7 @@ namespace LanlaZa.BlueWhale.DataService.Client
         /// slow manifest uploads, and replies up to 100 MB (104857600 bytes) are accepted before
         /// the binding rejects them.
         /// </summary>
-        public DataServiceClient()
+        public DataServiceProxy()
             : base(
                 new ServiceEndpoint(
                     ContractDescription.GetContract(typeof(IService)), 
@@ -55,7 +55,7 @@ namespace LanlaZa.BlueWhale.DataService.Client
             Channel.Release(supportFileId);
         }
 
-        public void ReadyForUpload(string computerId)
+        public void MarkReadyForUpload(string computerId)
         {
             Channel.ReadyForUpload(computerId);
         }
@@ -64,7 +64,7 @@ namespace LanlaZa.BlueWhale.DataService.Client
         /// Returns the pending task without awaiting it, so failures appear only when the caller
         /// awaits.
         /// </summary>
-        public Task<ManifestResponse> UploadManifest(UploadFileInfo[] fileInfos, byte[] request, RequestedDataSchema dataSchema)
+        public Task<ManifestResponse> GetServiceManifestAsync(UploadFileInfo[] fileInfos, byte[] request, RequestedDataSchema dataSchema)
         {
             return Channel.UploadManifestAsync(fileInfos, request, dataSchema);
         }
