@@ -31,6 +31,7 @@ namespace Tests
             _client.Release();
             Assert.False(_client.IsPaused);
             Assert.Empty(await LogOf(() => Task.Run(_client.Release)));
+            _client.Dispose();
         }
 
         [Fact]

@@ -80,6 +80,7 @@ namespace Tests
             Assert.All(files, file => Assert.True(IsStored(file)));
             _client.Pause();
             await _client.ScheduleUploadAsync(files, null, null);
+            await Assert.ThrowsAnyAsync<IOException>(() => _client.ScheduleUploadAsync(NewFiles("c", "c/d"), null, null));
             Assert.Empty(StagedFolders());
         }
 

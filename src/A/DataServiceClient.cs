@@ -95,6 +95,10 @@ namespace A
 			{
 				_proxy.Close();
 			}
+			else
+			{
+				_proxy.Abort();
+			}
 
 			_proxy = new DataServiceProxy();
 			_proxy.Open();
@@ -244,39 +248,44 @@ namespace A
 		public void CleanUp()
 		{
 			Pause();
-			UploadsTracker.Instance.CleanUploadsFolders();
-			var uploadsRoot = PathHelpers.UploadsDirectory;
-			var files = Directory.GetFiles(uploadsRoot, "*", SearchOption.AllDirectories);
-			var dirs = Directory.GetDirectories(uploadsRoot);
-
-			Log.Info("CleanUp called. Will remove " + files.Length + " files.");
-			for (int i = 0; i < files.Length; i++)
+			try
 			{
-				try
+				UploadsTracker.Instance.CleanUploadsFolders();
+				var uploadsRoot = PathHelpers.UploadsDirectory;
+				var files = Directory.GetFiles(uploadsRoot, "*", SearchOption.AllDirectories);
+				var dirs = Directory.GetDirectories(uploadsRoot);
+
+				Log.Info("CleanUp called. Will remove " + files.Length + " files.");
+				for (int i = 0; i < files.Length; i++)
 				{
-					File.Delete(files[i]);
+					try
+					{
+						File.Delete(files[i]);
+					}
+					catch (Exception exception)
+					{
+						Log.Error(exception, "Failed to delete " + files[i] + " during DataServiceClient.CleanUp call!");
+					}
 				}
-				catch (Exception exception)
+
+				// These are only top-level directories, deleted recursively. Files were removed first,
+				// and failures are logged without stopping the cleanup.
+				for (int i = 0; i < dirs.Length; i++)
 				{
-					Log.Error(exception, "Failed to delete " + files[i] + " during DataServiceClient.CleanUp call!");
+					try
+					{
+						Directory.Delete(dirs[i], true);
+					}
+					catch (Exception exception)
+					{
+						Log.Error(exception, "Failed to delete " + dirs[i] + " directory during DataServiceClient.CleanUp call!");
+					}
 				}
 			}
-
-			// These are only top-level directories, deleted recursively. Files were removed first,
-			// and failures are logged without stopping the cleanup.
-			for (int i = 0; i < dirs.Length; i++)
+			finally
 			{
-				try
-				{
-					Directory.Delete(dirs[i], true);
-				}
-				catch (Exception exception)
-				{
-					Log.Error(exception, "Failed to delete " + dirs[i] + " directory during DataServiceClient.CleanUp call!");
-				}
+				Release();
 			}
-
-			Release();
 		}
 
 		public async Task ScheduleUploadAsync(
@@ -441,11 +450,13 @@ namespace A
 							{
 								// When the disk is full, the partly staged batch is deleted and
 								// the method returns without marking anything ready. Any other
-								// IOException is only logged, and the loop goes on to the next
-								// file.
+								// IOException deletes it too and reaches the caller.
 								Directory.Delete(activeManifestPath, true);
 								return;
 							}
+
+							Directory.Delete(activeManifestPath, true);
+							throw;
 						}
 
 						// The running estimate starts from the drive's free space read before
@@ -487,7 +498,14 @@ namespace A
 		public void Dispose()
 		{
 			Release();
-			_proxy.Close();
+			if (_proxy.State == CommunicationState.Faulted)
+			{
+				_proxy.Abort();
+			}
+			else
+			{
+				_proxy.Close();
+			}
 		}
 
 		/// <summary>
