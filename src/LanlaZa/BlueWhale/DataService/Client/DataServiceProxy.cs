@@ -40,24 +40,24 @@ namespace LanlaZa.BlueWhale.DataService.Client
 
         #region Public Methods and Operators
 
-        public RequestedDataSchema GetDataSchema(string computerId)
+        public RequestedDataSchema GetDataSchema(string schemaName)
         {
-            return Channel.GetDataSchema(computerId);
+            return Channel.GetDataSchema(schemaName);
         }
 
-        public void Pause(Guid supportFileId, DateTime pauseUntil)
+        public void Pause(Guid pauseId, DateTime pauseUntil)
         {
-            Channel.Pause(supportFileId, pauseUntil);
+            Channel.Pause(pauseId, pauseUntil);
         }
 
-        public void Release(Guid supportFileId)
+        public void Release(Guid pauseId)
         {
-            Channel.Release(supportFileId);
+            Channel.Release(pauseId);
         }
 
-        public void MarkReadyForUpload(string computerId)
+        public void MarkReadyForUpload(string folder)
         {
-            Channel.ReadyForUpload(computerId);
+            Channel.ReadyForUpload(folder);
         }
 
         /// <summary>
