@@ -71,7 +71,7 @@ namespace A
 				{
 					_proxy.Open();
 				}
-                else if ((_proxy.State != CommunicationState.Opened))
+                else if (_proxy.State != CommunicationState.Opened)
 				{
 					_proxy = new DataServiceProxy();
 					_proxy.Open();
@@ -399,9 +399,9 @@ namespace A
 
 				using (var metadataMemoryStream = GenerateStreamFromString(metaDataAsJson))
 				{
-					using (var msToFile = File.Create(Path.Combine(activeManifestPath, "metadata.json")))
+					using (var metadataFile = File.Create(Path.Combine(activeManifestPath, "metadata.json")))
 					{
-						await session.CopyToAsync(metadataMemoryStream, msToFile, cancellationToken);
+						await session.CopyToAsync(metadataMemoryStream, metadataFile, cancellationToken);
 					}
 				}
 
@@ -538,11 +538,11 @@ namespace A
 			// An object with no public properties is empty, unless it is some other dynamic
 			// object. Such an object is rejected because its members cannot be inspected through
 			// reflection.
-			if (!((Type)(metadata.GetType())).GetProperties().Any())
+			if (!((Type)metadata.GetType()).GetProperties().Any())
 			{
 				if (metadata is IDynamicMetaObjectProvider)
 				{
-					throw new NotSupportedException("Metadata as type " + ((Type)(metadata.GetType())).FullName + " is not supported!");
+					throw new NotSupportedException("Metadata as type " + ((Type)metadata.GetType()).FullName + " is not supported!");
 				}
 				return true;
 			}
